@@ -1,0 +1,37 @@
+using Android.Support.Design.Widget;
+using Android.Views;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+
+namespace RunToRace.Droid
+{
+  public class NoShiftEffect : PlatformEffect
+  {
+    protected override void OnAttached()
+    {
+      ViewGroup bottomNavigationView = (Container.GetChildAt(0) as ViewGroup);
+
+      if (bottomNavigationView == null)
+      {
+        return;
+      }
+
+      // Expects the bar as the second child of the container's first child; otherwise nothing
+      // changes.
+      BottomNavigationView navTabs = (bottomNavigationView.GetChildAt(1) as BottomNavigationView);
+      
+      if (navTabs == null)
+      {
+        return;
+      }
+
+      // Labels show under every tab.
+      navTabs.LabelVisibilityMode = LabelVisibilityMode.LabelVisibilityLabeled;
+    }
+
+    protected override void OnDetached()
+    {
+      
+    }
+  }
+}

@@ -1,0 +1,45 @@
+using Android.Content;
+
+using Android.Views;
+using Google.Android.Material.BottomNavigation;
+using Android.Widget;
+using Android.Media;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xamarin.Essentials;
+using AndroidX.Core.App;
+
+namespace RunToRace.Droid
+{
+    /// <summary>
+    /// Forces every bottom navigation tab to show its label. Expects the Android tabbed page layout
+    /// with the navigation view as the second child of the first container child.
+    /// </summary>
+    public class NoShiftEffectDroid : PlatformEffect
+    {
+        protected override void OnAttached()
+        {
+            var visualElement = Container.GetChildAt(0) as ViewGroup;
+
+            // If the layout differs, the effect does nothing instead of throwing.
+            if (visualElement == null)
+                return;
+
+            var botNavView = visualElement.GetChildAt(1) as BottomNavigationView;
+
+            if (botNavView == null)
+                return;
+
+            botNavView.LabelVisibilityMode = LabelVisibilityMode.LabelVisibilityLabeled;
+        }
+
+        /// <summary>
+        /// Nothing to undo; label mode stays as set.
+        /// </summary>
+        protected override void OnDetached()
+        {
+           
+        }
+    }
+
+}
