@@ -1,6 +1,5 @@
 using System;
 using Android.Views.InputMethods;
-using Forms9Patch.Droid;
 using Plugin.CurrentActivity;
 using RunToRace.Droid;
 using Xamarin.Forms;

@@ -37,7 +37,7 @@ namespace RunToRace.Droid
         /// <summary>
         ///  implements IOnProgressListener.onProgress
         /// </summary>
-        public void snapshot(Java.Lang.Object p0)
+        public void OnProgress(Java.Lang.Object p0)
         {
             // Only upload snapshots carry progress; any other object is still reported, but with a
             // null task.

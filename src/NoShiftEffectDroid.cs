@@ -3,11 +3,9 @@ using Android.Content;
 using Android.Views;
 using Google.Android.Material.BottomNavigation;
 using Android.Widget;
-using Android.Media;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Essentials;
-using AndroidX.Core.App;
 
 namespace RunToRace.Droid
 {

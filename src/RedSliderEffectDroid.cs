@@ -18,6 +18,13 @@ namespace RunToRace.Droid
     /// </summary>
     public class RedSliderEffectDroid : PlatformEffect
     {
+        protected override void OnAttached()
+        {
+            var seekBar = (SeekBar)Control;
+            seekBar.ProgressDrawable.SetColorFilter(Android.Graphics.Color.Red, Android.Graphics.PorterDuff.Mode.SrcIn);
+            seekBar.Thumb.SetColorFilter(Android.Graphics.Color.Red, Android.Graphics.PorterDuff.Mode.SrcIn);
+        }
+
         protected override void OnDetached()
         {
         }

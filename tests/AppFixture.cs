@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using Android.App;
+using Android.OS;
+using RunToRace.Droid;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RunToRace.Tests
+{
+    /// <summary>
+    /// Starts the app once, as the example host does, in a home folder of its own; the stand-ins'
+    /// servers get folders beside it.
+    /// </summary>
+    public static class TheApp
+    {
+        static readonly object gate = new object();
+        static MainActivity activity;
+
+        public static string Home { get; private set; }
+
+        public static MainActivity Start()
+        {
+            lock (gate)
+            {
+                if (activity == null)
+                {
+                    string root = Path.Combine(Path.GetTempPath(), "runtorace-tests-" + Guid.NewGuid().ToString("N"));
+                    Home = Path.Combine(root, "home");
+                    Directory.CreateDirectory(Home);
+                    Environment.SetEnvironmentVariable("HOME", Home);
+                    Firebase.Storage.FirebaseStorage.Folder = Path.Combine(root, "storage");
+                    StravaSharp.Client.ServerFolder = Path.Combine(root, "strava");
+                    activity = Activity.Launch<MainActivity>();
+                }
+                return activity;
+            }
+        }
+
+        public static void Idle() => Assert.True(Looper.WaitIdle());
+    }
+}
