@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Android.App;
 using Android.OS;
 using RunToRace.Droid;
@@ -39,5 +40,29 @@ namespace RunToRace.Tests
         }
 
         public static void Idle() => Assert.True(Looper.WaitIdle());
+
+        /// <summary>Gives the app an empty home folder, as on a fresh device: no files, no preferences.</summary>
+        public static string NewDevice()
+        {
+            Home = Path.Combine(Path.GetDirectoryName(Home), "home-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("HOME", Home);
+            return Home;
+        }
+
+        /// <summary>Signs out whoever is in, then signs a new email account up through App.ParseMethods.</summary>
+        public static async Task<User> SignUpNewUser()
+        {
+            Start();
+            if (App.ParseMethods.IsUserLoggedIn())
+                await App.ParseMethods.LogoutAsync();
+            User user = App.ParseMethods.getDefaultUser();
+            user.Email = "runner" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@mail.example";
+            user.Password = "secret1";
+            LoginFeedBack result = await App.ParseMethods.SignUpUserAsync(user);
+            Assert.Equal(0, result.errorCode);
+            Idle();
+            return user;
+        }
     }
 }
