@@ -11,6 +11,8 @@ using Xamarin.Auth;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(RunToRace.Login.ParseLoginPage), typeof(GoogleSignInPageRenderer))]
+[assembly: ExportRenderer(typeof(RunToRace.Login.SignUpPage), typeof(GoogleSignInPageRenderer))]
 namespace RunToRace.Droid
 {
     /// <summary>
