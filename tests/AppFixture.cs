@@ -30,7 +30,7 @@ namespace RunToRace.Tests
                     string root = Path.Combine(Path.GetTempPath(), "runtorace-tests-" + Guid.NewGuid().ToString("N"));
                     Home = Path.Combine(root, "home");
                     Directory.CreateDirectory(Home);
-                    Environment.SetEnvironmentVariable("HOME", Home);
+                    UseHome();
                     Firebase.Storage.FirebaseStorage.Folder = Path.Combine(root, "storage");
                     StravaSharp.Client.ServerFolder = Path.Combine(root, "strava");
                     activity = Activity.Launch<MainActivity>();
@@ -39,14 +39,22 @@ namespace RunToRace.Tests
             }
         }
 
+        /// <summary>Environment.SpecialFolder.Personal, the app's folder, is $XDG_DOCUMENTS_DIR on Linux.</summary>
+        static void UseHome()
+        {
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Home);
+        }
+
         public static void Idle() => Assert.True(Looper.WaitIdle());
 
         /// <summary>Gives the app an empty home folder, as on a fresh device: no files, no preferences.</summary>
         public static string NewDevice()
         {
+            Start();
             Home = Path.Combine(Path.GetDirectoryName(Home), "home-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Home);
-            Environment.SetEnvironmentVariable("HOME", Home);
+            UseHome();
             return Home;
         }
 
@@ -59,7 +67,7 @@ namespace RunToRace.Tests
             User user = App.ParseMethods.getDefaultUser();
             user.Email = "runner" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@mail.example";
             user.Password = "secret1";
-            LoginFeedBack result = await App.ParseMethods.SignUpUserAsync(user);
+            LoginFeedBack result = await Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => App.ParseMethods.SignUpUserAsync(user));
             Assert.Equal(0, result.errorCode);
             Idle();
             return user;
