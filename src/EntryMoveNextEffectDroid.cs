@@ -5,6 +5,7 @@ using RunToRace.Droid;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportEffect(typeof(EntryMoveNextEffectDroid), "EntryMoveNextEffect")]
 namespace RunToRace.Droid
 {
     /// <summary>

@@ -2,6 +2,7 @@ using Android.App;
 using Android.Gms.Ads;
 using RunToRace.Adverts;
 
+[assembly: Xamarin.Forms.Dependency(typeof(RunToRace.Droid.InterAndroid))]
 namespace RunToRace.Droid
 {
     /// <summary>

@@ -7,6 +7,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Essentials;
 
+[assembly: ExportEffect(typeof(RunToRace.Droid.NoShiftEffectDroid), "NoShiftEffect")]
 namespace RunToRace.Droid
 {
     /// <summary>
