@@ -70,6 +70,9 @@ namespace RunToRace
             return JsonConvert.DeserializeObject<List<ChallengeItem>>(File.ReadAllText(path)) ?? new List<ChallengeItem>();
         }
 
+        /// <summary>
+        /// Writes the accepted challenges to accepted.dat, the file saveChallengesListToCloud uploads.
+        /// </summary>
         public void SaveAcceptedChallenges(List<ChallengeItem> challenges)
         {
             File.WriteAllText(AcceptedChallengesPath(), JsonConvert.SerializeObject(challenges));
