@@ -8,6 +8,7 @@ using RunToRace.Droid;
 string home = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.GetTempPath(), "runtorace-home");
 Directory.CreateDirectory(home);
 Environment.SetEnvironmentVariable("HOME", home);
+Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", home);
 
 var activity = Activity.Launch<MainActivity>();
 Console.WriteLine(activity.DumpScreen());
