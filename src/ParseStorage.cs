@@ -4793,6 +4793,7 @@ namespace RunToRace.Droid
                         if (result != null)
                         {
                             FileDownloadTask.TaskSnapshot taskResult = (FileDownloadTask.TaskSnapshot)result;
+                            DecodeWorkOutFile(path);
 
                             tcs.TrySetResult(true);
                         }
@@ -5020,6 +5021,7 @@ namespace RunToRace.Droid
                     result.Add(addNew);
                 }
             }
+            result.Insert(0, freeRun);
 
             string selectedWorkOut = Preferences.Get("SelectedWorkout", string.Empty);
             foreach (WorkoutDetails detail in result)
