@@ -31,6 +31,8 @@ namespace RunToRace.Tests
                     Home = Path.Combine(root, "home");
                     Directory.CreateDirectory(Home);
                     Environment.SetEnvironmentVariable("HOME", Home);
+                    // .NET takes SpecialFolder.Personal from XDG_DOCUMENTS_DIR (else $HOME/Documents).
+                    Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Home);
                     Firebase.Storage.FirebaseStorage.Folder = Path.Combine(root, "storage");
                     StravaSharp.Client.ServerFolder = Path.Combine(root, "strava");
                     activity = Activity.Launch<MainActivity>();
@@ -47,6 +49,7 @@ namespace RunToRace.Tests
             Home = Path.Combine(Path.GetDirectoryName(Home), "home-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Home);
             return Home;
         }
 
