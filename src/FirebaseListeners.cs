@@ -64,12 +64,16 @@ namespace RunToRace.Droid
         }
 
         /// <summary>
-        /// The snapshot is handed over before completing, so the awaiter resumes after the run is
-        /// stored. The result is true even when the snapshot is empty.
+        /// Each run of the snapshot is handed over before completing, so the awaiter resumes after
+        /// the runs are stored. The result is true even when the snapshot is empty.
         /// </summary>
         public void OnDataChange(DataSnapshot snapshot)
         {
-            ParseStorage.Default.HandleRunSnapshot(snapshot);
+            Java.Util.IIterator runIt = snapshot.Children.Iterator();
+            while (runIt.HasNext)
+            {
+                ParseStorage.Default.HandleRunSnapshot(runIt.Next() as DataSnapshot);
+            }
             completionHandler.TrySetResult(true);
             
         }
