@@ -10,20 +10,6 @@ namespace RunToRace.Tests
 {
     public class ChallengeTests
     {
-        sealed class Once : IValueEventListener
-        {
-            public readonly TaskCompletionSource<DataSnapshot> Result = new TaskCompletionSource<DataSnapshot>();
-            public void OnCancelled(DatabaseError error) => Result.TrySetException(new Exception(error.Details));
-            public void OnDataChange(DataSnapshot snapshot) => Result.TrySetResult(snapshot);
-        }
-
-        static Task<DataSnapshot> Read(DatabaseReference node)
-        {
-            var listener = new Once();
-            node.AddListenerForSingleValueEvent(listener);
-            return listener.Result.Task;
-        }
-
         static IEnumerable<DataSnapshot> Children(DataSnapshot snapshot)
         {
             var it = snapshot.Children.Iterator();
@@ -37,7 +23,7 @@ namespace RunToRace.Tests
         static async Task<string> SharedKey(string userId)
         {
             string key = null;
-            foreach (var child in Children(await Read(FirebaseDatabase.Instance.GetReference("challenges"))))
+            foreach (var child in Children(await Db.Snapshot(FirebaseDatabase.Instance.GetReference("challenges"))))
             {
                 foreach (var value in Children(child))
                 {
@@ -97,7 +83,7 @@ namespace RunToRace.Tests
 
             Assert.StartsWith("https://links.striderapp.example/", link);
             string key = await SharedKey(challenger);
-            DataSnapshot stored = await Read(FirebaseDatabase.Instance.GetReference("challenges").Child(key));
+            DataSnapshot stored = await Db.Snapshot(FirebaseDatabase.Instance.GetReference("challenges").Child(key));
             var values = new Dictionary<string, object>();
             foreach (var child in Children(stored))
             {

@@ -8,10 +8,15 @@ namespace RunToRace.Tests
     {
         public static async Task<object> Read(string path)
         {
-            var listener = new Once();
-            FirebaseDatabase.Instance.GetReference(path).AddListenerForSingleValueEvent(listener);
-            DataSnapshot snapshot = await listener.Result.Task;
+            DataSnapshot snapshot = await Snapshot(Ref(path));
             return snapshot.Exists() ? Unbox(snapshot.Value) : null;
+        }
+
+        public static Task<DataSnapshot> Snapshot(DatabaseReference node)
+        {
+            var listener = new Once();
+            node.AddListenerForSingleValueEvent(listener);
+            return listener.Result.Task;
         }
 
         public static DatabaseReference Ref(string path) => FirebaseDatabase.Instance.GetReference(path);

@@ -13,23 +13,11 @@ namespace RunToRace.Tests
 {
     public class RunTests
     {
-        class Read : Java.Lang.Object, IValueEventListener
-        {
-            public readonly TaskCompletionSource<DataSnapshot> Done = new();
-            public void OnCancelled(DatabaseError error) { }
-            public void OnDataChange(DataSnapshot snapshot) { Done.TrySetResult(snapshot); }
-        }
-
         static IParseMethods P => App.ParseMethods;
 
         static DatabaseReference Races => FirebaseDatabase.Instance.GetReference("races").Child(P.getParseUserID());
 
-        static Task<DataSnapshot> Get(string path)
-        {
-            var read = new Read();
-            Races.Child(path).AddListenerForSingleValueEvent(read);
-            return read.Done.Task;
-        }
+        static Task<DataSnapshot> Get(string path) => Db.Snapshot(Races.Child(path));
 
         static string Stored(string file) => Path.Combine(Firebase.Storage.FirebaseStorage.Folder, "runs", P.getParseUserID(), file);
 
@@ -117,11 +105,11 @@ namespace RunToRace.Tests
             {
                 ["distance"] = "10.0", ["runDateTime"] = millis(when), ["raceUploaded"] = true, ["metersTravelled"] = 10000.0
             };
-            await Races.Child("a").UpdateChildren(run(older));
-            await Races.Child("b").UpdateChildren(run(newer));
+            Races.Child("a").UpdateChildren(run(older));
+            Races.Child("b").UpdateChildren(run(newer));
             var odd = run(newer);
             odd["colour"] = "red";
-            await Races.Child("c").UpdateChildren(odd);
+            Races.Child("c").UpdateChildren(odd);
             TheApp.Idle();
             Assert.Equal(new[] { "b", "a" }, P.getAllRuns().Select(r => r.id));
             Assert.Equal("b", P.GetLastRun().id);
@@ -129,8 +117,8 @@ namespace RunToRace.Tests
             Assert.Null(P.GetRunEntry("c"));
             Assert.Contains(Crashlytics.Crashlytics.Exceptions, e => e.Message.StartsWith("Unknown item in run entry"));
 
-            await Races.Child("a").UpdateChildren(new Dictionary<string, Java.Lang.Object> { ["title"] = "Hills", ["runDateTime"] = millis(newer.AddDays(1)) });
-            await Races.Child("b").RemoveValue();
+            Races.Child("a").UpdateChildren(new Dictionary<string, Java.Lang.Object> { ["title"] = "Hills", ["runDateTime"] = millis(newer.AddDays(1)) });
+            Races.Child("b").RemoveValue();
             TheApp.Idle();
             Assert.Equal("Hills", P.GetRunEntry("a").title);
             Assert.Equal("a", P.GetLastRun().id);
@@ -138,9 +126,9 @@ namespace RunToRace.Tests
             Assert.Equal(1, P.TotalRunCount());
 
             // Written key by key, as saveRace does: the first key alone is no run, so changes pass it by.
-            await Races.Child("d/id").SetValue("d");
+            Races.Child("d/id").SetValue("d");
             foreach (var kv in run(older))
-                await Races.Child("d").Child(kv.Key).SetValue(kv.Value);
+                Races.Child("d").Child(kv.Key).SetValue(kv.Value);
             TheApp.Idle();
             Assert.Null(P.GetRunEntry("d"));
             Assert.True(await P.refreshRuns());

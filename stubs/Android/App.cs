@@ -26,7 +26,6 @@ namespace Android.App
         public IReadOnlyList<Intent> StartedIntents => started;
         public Views.View ContentView { get; private set; }
         public Views.View CurrentFocus => ContentView?.FindFocus();
-        public bool IsFinishing { get; private set; }
 
         /// <summary>Starts an activity as the system does: created, started and resumed on the main thread.</summary>
         public static T Launch<T>() where T : Activity, new()
@@ -81,6 +80,6 @@ namespace Android.App
             resultData = data;
         }
 
-        public void Finish() { IsFinishing = true; }
+        public void Finish() { }
     }
 }

@@ -102,7 +102,6 @@ namespace Android.Util
 {
     public class DisplayMetrics : Java.Lang.Object
     {
-        public int WidthPixels { get; set; } = 1080;
         public int HeightPixels { get; set; } = 1920;
         public float Density { get; set; } = 3f;
     }

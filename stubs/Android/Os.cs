@@ -23,7 +23,6 @@ namespace Android.Net
         Uri(string text) { this.text = text; }
         public static Uri Parse(string text) => new Uri(text);
         public static Uri FromFile(Java.IO.File file) => new Uri("file://" + file.AbsolutePath);
-        public string Scheme => text.Contains(":") ? text.Substring(0, text.IndexOf(':')) : null;
         /// <summary>The path part: for a file URI, the file's path.</summary>
         public string Path => text.StartsWith("file://") ? text.Substring("file://".Length) : System.Uri.UnescapeDataString(new System.Uri(text).AbsolutePath);
         public override string ToString() => text;

@@ -219,11 +219,6 @@ namespace Android.Widget
         public EditText(Context context) : base(context) { }
     }
 
-    public class Button : TextView
-    {
-        public Button(Context context) : base(context) { }
-    }
-
     public class SeekBar : Views.View
     {
         public SeekBar(Context context) : base(context) { }

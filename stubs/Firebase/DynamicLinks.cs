@@ -10,7 +10,6 @@ namespace Firebase.DynamicLinks
     public interface IShortDynamicLink
     {
         Android.Net.Uri ShortLink { get; }
-        Android.Net.Uri PreviewLink { get; }
     }
 
     public class FirebaseDynamicLinks : Java.Lang.Object
@@ -27,9 +26,7 @@ namespace Firebase.DynamicLinks
 
     public class DynamicLink : Java.Lang.Object
     {
-        DynamicLink(Android.Net.Uri uri) { Uri = uri; }
-
-        public Android.Net.Uri Uri { get; }
+        DynamicLink() { }
 
         public class Builder : Java.Lang.Object
         {
@@ -47,11 +44,6 @@ namespace Firebase.DynamicLinks
             public Builder SetIosParameters(IosParameters value) { ios = value; return this; }
             public Builder SetAndroidParameters(AndroidParameters value) { android = value; return this; }
 
-            public DynamicLink BuildDynamicLink()
-            {
-                return new DynamicLink(Android.Net.Uri.Parse(LongLink()));
-            }
-
             /// <summary>suffix 2 (SHORT) gives a 4-character code, any other (UNGUESSABLE) 17.</summary>
             public Android.Gms.Tasks.Task BuildShortDynamicLink(int suffix)
             {
@@ -63,7 +55,7 @@ namespace Firebase.DynamicLinks
                 }
                 string code = Code(LongLink(), suffix == 2 ? 4 : 17);
                 string shortLink = prefix.TrimEnd('/') + "/" + code;
-                task.Finish(new ShortDynamicLink(Android.Net.Uri.Parse(shortLink), Android.Net.Uri.Parse(shortLink + "?d=1")), null);
+                task.Finish(new ShortDynamicLink(Android.Net.Uri.Parse(shortLink)), null);
                 return task;
             }
 
@@ -147,14 +139,12 @@ namespace Firebase.DynamicLinks
 
         sealed class ShortDynamicLink : Java.Lang.Object, IShortDynamicLink
         {
-            public ShortDynamicLink(Android.Net.Uri shortLink, Android.Net.Uri previewLink)
+            public ShortDynamicLink(Android.Net.Uri shortLink)
             {
                 ShortLink = shortLink;
-                PreviewLink = previewLink;
             }
 
             public Android.Net.Uri ShortLink { get; }
-            public Android.Net.Uri PreviewLink { get; }
         }
     }
 }

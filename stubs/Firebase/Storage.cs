@@ -96,7 +96,6 @@ namespace Firebase.Storage
         {
         }
 
-        public bool IsInProgress => !IsComplete;
 
         /// <summary>Stops the transfer if it has not finished; true if it was still running.</summary>
         public bool Cancel()

@@ -10,7 +10,6 @@ namespace Android.Gms.Ads
     {
         public virtual void OnAdLoaded() { }
         public virtual void OnAdClosed() { }
-        public virtual void OnAdOpened() { }
         public virtual void OnAdFailedToLoad(int errorCode) { }
     }
 
@@ -89,7 +88,6 @@ namespace Android.Gms.Ads
         public InterstitialAd(Context context) { }
         public string AdUnitId { get; set; }
         public AdListener AdListener { get; set; }
-        public bool IsLoaded => false;
         public void LoadAd(AdRequest request) => MobileAds.Load(this, AdUnitId, request, AdListener);
         public void Show() { }
     }

@@ -15,7 +15,6 @@ namespace Android.Gms.Tasks
     {
         readonly object gate = new object();
         readonly List<Action> waiting = new List<Action>();
-        readonly System.Threading.Tasks.TaskCompletionSource<bool> done = new System.Threading.Tasks.TaskCompletionSource<bool>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
 
         public bool IsComplete { get; private set; }
         public bool IsSuccessful { get; private set; }
@@ -59,19 +58,7 @@ namespace Android.Gms.Tasks
             }
             foreach (var call in calls)
                 Looper.Post(call);
-            Looper.Post(() => done.TrySetResult(true));
             return true;
         }
-
-        /// <summary>The task as a .NET task, as Xamarin's AsAsync gives it; a failure throws.</summary>
-        public async System.Threading.Tasks.Task<Java.Lang.Object> AsAsync()
-        {
-            await done.Task;
-            if (!IsSuccessful)
-                throw Exception;
-            return Result;
-        }
-
-        public System.Runtime.CompilerServices.TaskAwaiter<Java.Lang.Object> GetAwaiter() => AsAsync().GetAwaiter();
     }
 }

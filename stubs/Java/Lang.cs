@@ -16,7 +16,6 @@ namespace Java.Lang
         public static implicit operator Object(int value) => new Long(value);
         public static implicit operator Object(long value) => new Long(value);
         public static implicit operator Object(double value) => new Double(value);
-        public static implicit operator Object(float value) => new Double(value);
     }
 
     /// <summary>A boxed Java value that C# code converts through IConvertible.</summary>
@@ -51,7 +50,6 @@ namespace Java.Lang
         readonly long value;
         public Long(long value) { this.value = value; }
         protected override object BoxedValue => value;
-        public long LongValue() => value;
         public static explicit operator long(Long value) => value.value;
     }
 
@@ -60,7 +58,6 @@ namespace Java.Lang
         readonly double value;
         public Double(double value) { this.value = value; }
         protected override object BoxedValue => value;
-        public double DoubleValue() => value;
         public static explicit operator double(Double value) => value.value;
     }
 
@@ -71,7 +68,6 @@ namespace Java.Lang
         readonly bool value;
         Boolean(bool value) { this.value = value; }
         protected override object BoxedValue => value;
-        public bool BooleanValue() => value;
         public static explicit operator bool(Boolean value) => value.value;
     }
 
