@@ -188,12 +188,10 @@ namespace Firebase.Storage
             {
                 BytesTransferred = size;
                 TotalByteCount = size;
-                Storage = storage;
             }
 
             public long BytesTransferred { get; }
             public long TotalByteCount { get; }
-            public StorageReference Storage { get; }
         }
     }
 

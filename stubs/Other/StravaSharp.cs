@@ -29,7 +29,6 @@ namespace StravaSharp
     public class UploadStatus
     {
         public long Id { get; set; }
-        public string ExternalId { get; set; }
         public string Error { get; set; }
         public string Status { get; set; }
         public long ActivityId { get; set; }
@@ -94,7 +93,6 @@ namespace StravaSharp
                 return new UploadStatus
                 {
                     Id = id,
-                    ExternalId = fileName,
                     Status = "Your activity is still being processed.",
                     IsReady = false,
                     ActivityId = 0
@@ -119,7 +117,6 @@ namespace StravaSharp
                 return new UploadStatus
                 {
                     Id = id,
-                    ExternalId = record.FileName,
                     Status = "Your activity is ready.",
                     IsReady = true,
                     ActivityId = 1000000000 + id
