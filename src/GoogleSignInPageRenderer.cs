@@ -128,6 +128,7 @@ namespace RunToRace.Droid
         /// </summary>
         private void Signin_CallbackEvent(object sender, LoginFeedBack e)
         {
+            ParseStorage.Default.SignInEventHandler -= Signin_CallbackEvent;
             if (WhichReturn == LoginPage)
             {
                 MessagingCenter.Send(App.myLoginPage, "loginresult", e);
@@ -152,8 +153,7 @@ namespace RunToRace.Droid
                     {
                         // Only the ID token is passed; the access token is null.
                         AuthCredential tempCredential = GoogleAuthProvider.GetCredential(GoogleResult.SignInAccount.IdToken, null);
-                        // A new handler is added on every successful result and never removed
-                        // here, so repeated sign-ins add more handlers.
+                        // The handler takes itself off when the login answers.
                         ParseStorage.Default.SignInEventHandler += Signin_CallbackEvent;
                         ParseStorage.Default.LoginUserAsync( tempCredential);
                     }

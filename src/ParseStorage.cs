@@ -3959,7 +3959,8 @@ namespace RunToRace.Droid
             else
             {
                 DateTime endTime = fitStartTime;
-                endTime.AddSeconds(passedRun.timeInSeconds);
+                endTime = endTime.AddSeconds(passedRun.timeInSeconds);
+                sessionMesg.SetTimestamp(new Dynastream.Fit.DateTime(FromUnixEpochTime(endTime)));
                 sessionMesg.SetStartTime(new Dynastream.Fit.DateTime(FromUnixEpochTime(fitStartTime)));
             };
             sessionMesg.SetSport(Dynastream.Fit.Sport.Running);

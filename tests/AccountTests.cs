@@ -100,7 +100,7 @@ namespace RunToRace.Tests
             Assert.Equal("Reset Password Email Sent", reset.errorMessage);
             Assert.Contains(FirebaseAuth.SentMails, m => m.Kind == "reset" && m.Email == email.ToLower());
 
-            string newEmail = NewEmail("moved").ToLower();
+            string newEmail = NewEmail("Moved");
             Assert.Null((await App.ParseMethods.ChangeEmailAddress(newEmail)).errorMessage);
             Assert.Null((await App.ParseMethods.ChangePassword("newsecret")).errorMessage);
             await App.ParseMethods.refreshUser();
@@ -119,15 +119,6 @@ namespace RunToRace.Tests
             await SignOut();
             try
             {
-                string fromSignUp = NewEmail("google").ToLower();
-                SignInScreen.AnswerEmail = fromSignUp;
-                App.myLoginPage.Feedback.Text = null;
-                TapGoogleSignIn(App.mySignUpPage);
-                Assert.Equal("Signed in: new user", App.mySignUpPage.Feedback.Text);
-                Assert.Null(App.myLoginPage.Feedback.Text);
-                Assert.False(App.ParseMethods.IsLoginDirect());
-                await SignOut();
-
                 string account = NewEmail("google").ToLower();
                 SignInScreen.AnswerEmail = account;
                 TapGoogleSignIn(App.myLoginPage);
@@ -138,6 +129,15 @@ namespace RunToRace.Tests
                 // The first sign-in saved the new account's profile, so it is no longer new.
                 TapGoogleSignIn(App.myLoginPage);
                 Assert.Equal("Signed in", App.myLoginPage.Feedback.Text);
+                await SignOut();
+
+                // The answer goes to the page that asked, only.
+                SignInScreen.AnswerEmail = NewEmail("google").ToLower();
+                App.myLoginPage.Feedback.Text = null;
+                TapGoogleSignIn(App.mySignUpPage);
+                Assert.Equal("Signed in: new user", App.mySignUpPage.Feedback.Text);
+                Assert.Null(App.myLoginPage.Feedback.Text);
+                Assert.False(App.ParseMethods.IsLoginDirect());
                 await SignOut();
 
                 SignInScreen.AnswerEmail = null;

@@ -104,7 +104,8 @@ namespace RunToRace.Tests
             Storage.ExportFIT(run, entry);
             mesgs = ReadFit(File.ReadAllBytes(Path.Combine(home, "run20260503180504.fit")));
             Assert.Equal(4, mesgs.Count(m => m.Num == 20));
-            Assert.Equal(FitTime(start.AddSeconds(30)), mesgs.Single(m => m.Num == 18).F[2]);
+            session = mesgs.Single(m => m.Num == 18).F;
+            Assert.Equal((FitTime(start.AddSeconds(30)), FitTime(start.AddSeconds(90))), (session[2], session[253]));
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for Firebase Authentication (Firebase.Auth): a plain in-memory stand-in that keeps
-// accounts in this process. Calls complete on the main thread (Looper) after they return; mails
-// are kept in SentMails and printed, not sent.
+// accounts in this process, their emails in lower case as Firebase keeps them. Calls complete on
+// the main thread (Looper) after they return; mails are kept in SentMails and printed, not sent.
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
@@ -86,7 +86,7 @@ namespace Firebase.Auth
         {
             this.auth = auth;
             this.provider = provider;
-            this.email = email;
+            this.email = email.ToLowerInvariant();
             Password = password;
             Uid = RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 28);
         }
@@ -111,7 +111,7 @@ namespace Firebase.Auth
             Java.Lang.Exception error = null;
             lock (auth.Gate)
             {
-                if (newEmail != email)
+                if (!string.Equals(newEmail, email, StringComparison.OrdinalIgnoreCase))
                 {
                     error = FirebaseAuth.CheckEmail(newEmail);
                     if (error == null && auth.Accounts.ContainsKey(newEmail))
@@ -120,7 +120,7 @@ namespace Firebase.Auth
                     {
                         auth.Accounts.Remove(email);
                         auth.Accounts[newEmail] = this;
-                        email = newEmail;
+                        email = newEmail.ToLowerInvariant();
                     }
                 }
             }
@@ -163,7 +163,7 @@ namespace Firebase.Auth
         const string GoogleTokenPrefix = "google-id-token:";
         static readonly List<SentMail> sentMails = new List<SentMail>();
         internal readonly object Gate = new object();
-        internal readonly Dictionary<string, FirebaseUser> Accounts = new Dictionary<string, FirebaseUser>(StringComparer.Ordinal);
+        internal readonly Dictionary<string, FirebaseUser> Accounts = new Dictionary<string, FirebaseUser>(StringComparer.OrdinalIgnoreCase);
         FirebaseUser currentUser;
 
         FirebaseAuth() { }
