@@ -1,5 +1,6 @@
 // The start: does Android's part and no more. It gives the app its home folder (the first
-// argument, else a folder in the temp folder), launches MainActivity and prints the screen.
+// argument, else a folder in the temp folder), starts the web services' stand-in (its folder beside
+// the home), launches MainActivity and prints the screen.
 // Environment.SpecialFolder.Personal, the app's folder, is $XDG_DOCUMENTS_DIR on Linux.
 using System;
 using System.IO;
@@ -10,6 +11,7 @@ string home = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.Ge
 Directory.CreateDirectory(home);
 Environment.SetEnvironmentVariable("HOME", home);
 Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", home);
+Web.Services.Start(home + "-web");
 
 var activity = Activity.Launch<MainActivity>();
 Console.WriteLine(activity.DumpScreen());

@@ -30,7 +30,10 @@ namespace RunToRace.Tests
                     string root = Path.Combine(Path.GetTempPath(), "runtorace-tests-" + Guid.NewGuid().ToString("N"));
                     Home = Path.Combine(root, "home");
                     Directory.CreateDirectory(Home);
-                    UseHome();
+                    UseHome(Home);
+                    // The web services' stand-in trusts its authority under $HOME, which stays as it is from here.
+                    Environment.SetEnvironmentVariable("HOME", Home);
+                    Web.Services.Start(Path.Combine(root, "web"));
                     Firebase.Storage.FirebaseStorage.Folder = Path.Combine(root, "storage");
                     StravaSharp.Client.ServerFolder = Path.Combine(root, "strava");
                     activity = Activity.Launch<MainActivity>();
@@ -40,10 +43,10 @@ namespace RunToRace.Tests
         }
 
         /// <summary>Environment.SpecialFolder.Personal, the app's folder, is $XDG_DOCUMENTS_DIR on Linux.</summary>
-        static void UseHome()
+        public static void UseHome(string home)
         {
-            Environment.SetEnvironmentVariable("HOME", Home);
-            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Home);
+            Home = home;
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", home);
         }
 
         public static void Idle() => Assert.True(Looper.WaitIdle());
@@ -52,10 +55,10 @@ namespace RunToRace.Tests
         public static string NewDevice()
         {
             Start();
-            Home = Path.Combine(Path.GetDirectoryName(Home), "home-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Home);
-            UseHome();
-            return Home;
+            string home = Path.Combine(Path.GetDirectoryName(Home), "home-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            UseHome(home);
+            return home;
         }
 
         /// <summary>Signs out whoever is in, then signs a new email account up through App.ParseMethods.</summary>

@@ -32,11 +32,10 @@ namespace RunToRace.Tests
 
         static Account Token(string token) => new Account("runner", new Dictionary<string, string> { { "access_token", token } });
 
-        /// <summary>A fresh device's Personal folder: $HOME/Documents on .NET, "" until it exists.</summary>
+        /// <summary>A fresh device's Personal folder.</summary>
         static string NewDocuments()
         {
-            TheApp.Start();
-            Directory.CreateDirectory(Path.Combine(TheApp.NewDevice(), "Documents"));
+            TheApp.NewDevice();
             return Environment.GetFolderPath(Environment.SpecialFolder.Personal);
         }
 
@@ -131,7 +130,7 @@ namespace RunToRace.Tests
         }
 
         [Fact]
-        public async Task ReliveSmashRunAndTrainAsOneExportTheFileAndReportTheFailedPost()
+        public async Task ReliveSmashRunAndTrainAsOneReceiveTheExportedFile()
         {
             string home = NewDocuments();
             DateTime start = new DateTime(2026, 5, 7, 12, 0, 0, DateTimeKind.Utc);
@@ -139,19 +138,45 @@ namespace RunToRace.Tests
             string gpx = Path.Combine(home, "stravarun20260507120000.gpx");
             Account account = Token("a1");
 
-            Assert.Equal("Error : Run already exists on Relive", await Storage.ShareToRelive(account, run, entry, true));
-            Assert.True(File.Exists(gpx));
-            Assert.Equal("Error : Run already exists on SmashRun", await Storage.ShareToSmashRun(account, run, entry, true, false));
-            Assert.True(File.Exists(Path.ChangeExtension(gpx, ".fit")));
-            File.Delete(gpx);
-            Assert.Equal("Error : Run already exists on TrainAsOne", await Storage.ShareToTrainAsOne(account, run, entry, "w42"));
-            Assert.True(File.Exists(gpx));
+            foreach (bool asGpx in new[] { true, false })
+            {
+                string file = asGpx ? gpx : Path.ChangeExtension(gpx, ".fit");
+                Assert.Null(await Storage.ShareToRelive(account, run, entry, true, asGpx));
+                Assert.Equal(new[] { "external_id=r1", "type=run", "name=Loop" }, Posted("public.api.relive.cc", "/v1/upload", file));
+                Assert.Null(await Storage.ShareToSmashRun(account, run, entry, true, asGpx));
+                Assert.Empty(Posted("api.smashrun.com", "/v1/my/activities/", file));
+                foreach (string workout in new[] { null, "w42" })
+                {
+                    Assert.Null(await Storage.ShareToTrainAsOne(account, run, entry, workout, asGpx));
+                    Assert.Equal(workout == null ? new[] { "activityType=RUN" } : new[] { "activityType=RUN", "workoutId=w42" },
+                        Posted("beta.trainasone.com", "/api/sync/activity/" + (asGpx ? "gpx" : "fit"), file));
+                }
+            }
+
+            // An empty token: refused, nothing kept.
+            int kept = Directory.GetFiles(Web.Services.Folder).Length;
+            account = Token("");
+            Assert.Equal("Error : Unauthorized", await Storage.ShareToRelive(account, run, entry, true));
+            Assert.Equal("Error : Unauthorized", await Storage.ShareToSmashRun(account, run, entry, true));
+            Assert.Equal("Error : Unauthorized", await Storage.ShareToTrainAsOne(account, run, entry, "w42"));
+            Assert.Equal(kept, Directory.GetFiles(Web.Services.Folder).Length);
 
             // No access token.
             account = new Account();
             foreach (var share in new[] { Storage.ShareToRelive(account, run, entry, true),
                 Storage.ShareToSmashRun(account, run, entry, true), Storage.ShareToTrainAsOne(account, run, entry, null) })
                 Assert.Equal("Unable To Generate Share File", await share);
+        }
+
+        /// <summary>The web services' stand-in's last post to host: checks its path and that its file is the exported
+        /// one; gives its other fields as "name=value".</summary>
+        static IEnumerable<string> Posted(string host, string path, string exported)
+        {
+            string last = Directory.GetFiles(Web.Services.Folder, "*-" + host + ".json").Max();
+            Assert.Equal(File.ReadAllBytes(exported), File.ReadAllBytes(Path.ChangeExtension(last, ".dat")));
+            JsonElement post = JsonDocument.Parse(File.ReadAllText(last)).RootElement;
+            Assert.Equal(path, post.GetProperty("Path").GetString());
+            return post.GetProperty("Fields").EnumerateObject().Select(f => f.Name + "=" + f.Value.GetString()).ToList();
         }
 
         /// <summary>The Strava stand-in's record of fileName's upload; data: its file less the extension.</summary>

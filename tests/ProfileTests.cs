@@ -172,7 +172,7 @@ namespace RunToRace.Tests
         }
 
         [Fact]
-        public async Task PurchaseDetailsAreStoredAndAnExpiredPurchaseIsRecheckedTwentyTimes()
+        public async Task PurchaseDetailsAreStoredAndAnExpiredPurchaseIsRecheckedUpToTwentyTimes()
         {
             string uid = await NewUserOnNewDevice();
             // On the main thread, as the pages call it: the user listener runs there too.
@@ -197,11 +197,45 @@ namespace RunToRace.Tests
                 Assert.False(App.ParseMethods.doesUserHaveSubscription());
                 Assert.Equal("", await Db.Read("users/" + uid + "/subscriptionDate"));
 
-                // Fewer: it stays while the receipt is checked again (the receipt server can't be reached here).
-                await App.ParseMethods.StoreSubscriptionEndDate(DateTime.Now.AddDays(-3));
-                Assert.True(App.ParseMethods.doesUserHaveSubscription());
-                Assert.Equal(1, Preferences.Get("numSubscriptionChecks", 0));
+                await RecheckExpiredPurchase(uid, signed);
             });
+        }
+
+        [Fact]
+        public async Task AnExpiredITunesPurchaseIsRecheckedWithItsReceiptFromTheUserNode()
+        {
+            string uid = await NewUserOnNewDevice();
+            // As an iPhone stores the purchase.
+            string receipt = "MIITtgYJKoZIhvcNAQcCoIITpzCCE6MCAQExCzAJBgUrDgMCGgUAMIIDVwYJKoZIhvcNAQcBoIIDSASCA0Qx" + uid;
+            Db.Ref("users/" + uid + "/iTunesSignedData").SetValue(receipt);
+            Db.Ref("users/" + uid + "/storePurchasedFrom").SetValue("iTUNES");
+            TheApp.Idle();
+            await Device.InvokeOnMainThreadAsync(() => RecheckExpiredPurchase(uid, receipt));
+        }
+
+        /// <summary>Fewer than twenty re-checks: an expired purchase stays while the receipt server checks the
+        /// receipt. Unpaid, the purchase ends; once the check is over a new one can start, and with the receipt
+        /// marked paid it runs to the paid date.</summary>
+        static async Task RecheckExpiredPurchase(string uid, string receipt)
+        {
+            await App.ParseMethods.StoreSubscriptionEndDate(DateTime.Now.AddDays(-3));
+            Assert.True(App.ParseMethods.doesUserHaveSubscription());
+            await EndDateBecomes(uid, "");
+            Assert.False(App.ParseMethods.doesUserHaveSubscription());
+
+            DateTime until = DateTime.Today.AddDays(30);
+            Web.Services.MarkPaid(receipt, until);
+            await App.ParseMethods.StoreSubscriptionEndDate(DateTime.Now.AddDays(-3));
+            Assert.True(App.ParseMethods.doesUserHaveSubscription());
+            await EndDateBecomes(uid, until.ToString("yyyy-MM-dd"));
+            Assert.True(App.ParseMethods.doesUserHaveSubscription());
+        }
+
+        static async Task EndDateBecomes(string uid, string date)
+        {
+            for (int i = 0; i < 200 && !Equals(date, await Db.Read("users/" + uid + "/subscriptionDate")); i++)
+                await Task.Delay(50);
+            Assert.Equal(date, await Db.Read("users/" + uid + "/subscriptionDate"));
         }
     }
 }

@@ -180,8 +180,7 @@ namespace RunToRace.Tests
             // On a second device b is deleted: the cloud loses it, the first device's file keeps it.
             TheApp.NewDevice();
             await p.deleteWorkOut(b);
-            Environment.SetEnvironmentVariable("HOME", firstDevice);
-            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", firstDevice);
+            TheApp.UseHome(firstDevice);
             Assert.True(await p.DownloadWorkouts(false));
             Assert.NotNull(p.GetWorkOut(b));
 
