@@ -14,6 +14,8 @@ namespace RunToRace.Droid
     /// </summary>
     public class EntryMoveNextEffectDroid : PlatformEffect
     {
+        EventHandler<Android.Widget.TextView.EditorActionEventArgs> editorAction;
+
         protected override void OnAttached()
         {
             var xfControl = Element as Entry;
@@ -30,7 +32,7 @@ namespace RunToRace.Droid
                 uwpControl.ImeOptions = Android.Views.InputMethods.ImeAction.Next;
                 // The handler reads ReturnCommand at key time, so a command set or cleared after
                 // attach still decides between firing and hiding the keyboard.
-                uwpControl.EditorAction += (object sender, Android.Widget.TextView.EditorActionEventArgs args) =>
+                uwpControl.EditorAction += editorAction = (object sender, Android.Widget.TextView.EditorActionEventArgs args) =>
                 {
                     if (xfControl != null)
                     {
@@ -56,10 +58,14 @@ namespace RunToRace.Droid
         }
         
         /// <summary>
-        /// The EditorAction handler added in OnAttached is never removed here.
+        /// Takes off the EditorAction handler added in OnAttached.
         /// </summary>
         protected override void OnDetached()
         {
+            if (Control is Android.Widget.EditText uwpControl)
+            {
+                uwpControl.EditorAction -= editorAction;
+            }
         }
     }
 }

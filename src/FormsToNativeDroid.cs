@@ -9,13 +9,15 @@ namespace RunToRace.Droid
     public class FormsToNativeDroid
     {
         /// <summary>
-        /// The size argument is not used; layout comes only from the renderer's tracker.
+        /// The view is laid out to the given size, and the renderer's tracker lays its native view
+        /// out to match.
         /// </summary>
         public static Android.Views.View ConvertFormsToNative(Xamarin.Forms.View view, Rectangle size)
         {
-            var context = CrossCurrentActivity.Current.AppContext;
-            // The renderer is built on the application context rather than the current activity.
+            var context = CrossCurrentActivity.Current.Activity;
+            // The renderer is built on the current activity, as views on the screen are.
             var vRenderer = Platform.CreateRendererWithContext(view, context);
+            view.Layout(size);
             vRenderer.Tracker.UpdateLayout();
 
             return vRenderer.View;

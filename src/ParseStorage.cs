@@ -888,7 +888,7 @@ namespace RunToRace.Droid
             try
             {
                 await Task.Yield();
-                FirebaseAuth.Instance.SendPasswordResetEmail(emailaddress.ToLower());
+                await FirebaseAuth.Instance.SendPasswordResetEmailAsync(emailaddress.ToLower());
                 feedback.errorCode = 0;
                 feedback.errorMessage = "Reset Password Email Sent";
                 return feedback;
@@ -2274,6 +2274,10 @@ namespace RunToRace.Droid
                 }
                 catch (Exception e)
                 {
+                    if (binaryReader != null)
+                    {
+                        binaryReader.Close();
+                    }
                     App.ParseMethods.LogException(e);
                     return null;
                 }
@@ -2703,10 +2707,13 @@ namespace RunToRace.Droid
 
                     getRacesNode().Child(entry.databaseId).Child(runStructRaceUploadedId).SetValue(true);
 
-                    RunEntry updatedEntry = runs[entry.databaseId];
-                    updatedEntry.raceUploaded = true;
-                    runs.Remove(updatedEntry.id);
-                    runs.Add(updatedEntry.id, updatedEntry);
+                    RunEntry updatedEntry;
+                    if (runs.TryGetValue(entry.databaseId, out updatedEntry))
+                    {
+                        updatedEntry.raceUploaded = true;
+                        runs.Remove(updatedEntry.id);
+                        runs.Add(updatedEntry.id, updatedEntry);
+                    }
                     MessagingCenter.Send<object, string>(this, "NewRun", null);
 
                     bUploading = false;
@@ -3339,8 +3346,8 @@ namespace RunToRace.Droid
                 {
                     continue;
                 }
-                if ((installEntry.runDateTime.Month != currentTimePeriod.Month) &&
-                    (installEntry.runDateTime.Month != twoTimesAgo.Month))
+                if ((installEntry.runDateTime.Month != currentTimePeriod.Month || installEntry.runDateTime.Year != currentTimePeriod.Year) &&
+                    (installEntry.runDateTime.Month != twoTimesAgo.Month || installEntry.runDateTime.Year != twoTimesAgo.Year))
                 {
                     continue;
                 }
@@ -3861,7 +3868,7 @@ namespace RunToRace.Droid
             };
             Dynastream.Fit.Encode encode = new Dynastream.Fit.Encode(Dynastream.Fit.ProtocolVersion.V20);
 
-            System.IO.FileStream fitDest = new System.IO.FileStream(myPath, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
+            using System.IO.FileStream fitDest = new System.IO.FileStream(myPath, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
 
             encode.Open(fitDest);
             encode.Write(fileIdMesgObj);
@@ -5247,7 +5254,7 @@ namespace RunToRace.Droid
             
             string path = System.IO.Path.Combine(documents, destinationFileName);
 
-            if (downloadTask != null)
+            if (downloadWorkoutsTask != null)
             {
                 return;
             }
@@ -5362,12 +5369,18 @@ namespace RunToRace.Droid
                 {
                     binaryReader = new FileStream(fileName, FileMode.Open);
                     BinaryFormatter binaryFormatter = new BinaryFormatter();
+                    // The file comes from another user: only a run's own types may be built from it.
+                    binaryFormatter.Binder = new RunDetailsBinder();
                     RunDetails myRun = binaryFormatter.Deserialize(binaryReader) as RunDetails;
                     binaryReader.Close();
                     return myRun;
                 }
                 catch (Exception e)
                 {
+                    if (binaryReader != null)
+                    {
+                        binaryReader.Close();
+                    }
                     App.ParseMethods.LogException(e);
                     return null;
                 }
@@ -5375,6 +5388,31 @@ namespace RunToRace.Droid
             else
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Binds the types of a run's file, RunDetails and what it holds, and refuses any other. The
+        /// names are compared without their assemblies, which differ between runtimes.
+        /// </summary>
+        class RunDetailsBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            static readonly Type[] runTypes = { typeof(RunDetails), typeof(RunSegments), typeof(StorePosition), typeof(RunPosition), typeof(DateTimeOffset),
+                                                typeof(List<RunSegments>), typeof(List<StorePosition>), typeof(List<List<StorePosition>>) };
+
+            static string WithoutAssemblies(string typeName)
+            {
+                return System.Text.RegularExpressions.Regex.Replace(typeName, @", [^\[\]]+", string.Empty);
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type runType = runTypes.FirstOrDefault(t => WithoutAssemblies(t.FullName) == WithoutAssemblies(typeName));
+                if (runType == null)
+                {
+                    throw new System.Runtime.Serialization.SerializationException("Not a type of a run file: " + typeName);
+                }
+                return runType;
             }
         }
 
@@ -5586,7 +5624,7 @@ namespace RunToRace.Droid
                         var ex = (shortFailE as GmsTaskFaiure.GmsTaskFaiureEvent).e;
                         Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "Share Challenge : ", shortFailE.ToString());
 
-                        tcs.SetResult(string.Empty);
+                        tcs.TrySetResult(string.Empty);
                     })).AddOnCompleteListener( new GmsTaskCompletion((object completesender, EventArgs completeEvent) =>
                     {
                         GmsTaskCompletion.GmsTaskEvent myEvent = completeEvent as GmsTaskCompletion.GmsTaskEvent;
@@ -5598,7 +5636,7 @@ namespace RunToRace.Droid
                         }
                         else
                         {
-                            tcs.SetResult(string.Empty);
+                            tcs.TrySetResult(string.Empty);
                         }
                     }));
                 }
@@ -5606,14 +5644,14 @@ namespace RunToRace.Droid
                 {
                     Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "Share Challenge Bad result : ", updateE.ToString());
 
-                    tcs.SetResult(string.Empty);
+                    tcs.TrySetResult(string.Empty);
                 };
             })).AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs updateFailE) =>
             {
                 var ex = (updateFailE as GmsTaskFaiure.GmsTaskFaiureEvent).e;
                 Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "Share Challenge : ", updateFailE.ToString());
 
-                tcs.SetResult(string.Empty);
+                tcs.TrySetResult(string.Empty);
             }));
 
             return tcs.Task;

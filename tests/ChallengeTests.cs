@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
 using Firebase.Database;
 using RunToRace.Droid;
@@ -174,6 +175,15 @@ namespace RunToRace.Tests
             RunDetails downloaded = App.ParseMethods.LoadChallenge(item);
             Assert.Equal(start, downloaded.startDateTime);
             Assert.Equal(5000, downloaded.distanceInMeters);
+            // The challenger's file as an older app wrote it loads; one of another type is refused.
+            string downloadedFile = Path.Combine(home, challenger, "run20250604180509.dat");
+            using (var stream = File.Create(downloadedFile))
+                new BinaryFormatter().Serialize(stream, NewRun(start));
+            Assert.Equal(51.5, App.ParseMethods.LoadChallenge(item).Positions[0][0].position.Latitude);
+            using (var stream = File.Create(downloadedFile))
+                new BinaryFormatter().Serialize(stream, new RunEntry { runDateTime = start });
+            Assert.Null(App.ParseMethods.LoadChallenge(item));
+            Assert.Contains(Crashlytics.Crashlytics.Exceptions, e => e.Message == "Not a type of a run file: RunToRace.RunEntry");
 
             ChallengeItem missing = NewChallenge(challenger, start.AddDays(1));
             await App.ParseMethods.DownloadChallenge(missing);

@@ -180,15 +180,15 @@ namespace RunToRace.Tests
         [Fact]
         public void ConvertFormsToNativeGivesTheRenderersViewLaidOut()
         {
-            TheApp.Start();
+            var activity = TheApp.Start();
             var entry = new Entry { Text = "42" };
             var bounds = new Rectangle(10, 20, 200, 40);
-            entry.Layout(bounds);
 
             var native = FormsToNativeDroid.ConvertFormsToNative(entry, bounds);
 
-            // In pixels at the screen's density of 3.
+            // Laid out to the given size, in pixels at the screen's density of 3, on the activity.
             Assert.Equal((30, 60, 600, 120), (native.Left, native.Top, native.Width, native.Height));
+            Assert.Same(activity, native.Context);
             Assert.Equal("42", Find<EditText>(native).Single().Text);
         }
     }

@@ -257,16 +257,14 @@ namespace Firebase.Auth
             return CompleteOnMain<IAuthResult>(error == null ? new AuthResult(user) : null, error);
         }
 
-        public GmsTask SendPasswordResetEmail(string email)
+        public Tasks.Task SendPasswordResetEmailAsync(string email)
         {
             bool known;
             lock (Gate)
                 known = email != null && Accounts.ContainsKey(email);
             if (known)
                 KeepMail("reset", email);
-            var task = new GmsTask();
-            task.Finish(null, known ? null : new FirebaseAuthInvalidUserException("There is no user record corresponding to this identifier. The user may have been deleted."));
-            return task;
+            return CompleteOnMain<object>(null, known ? null : new FirebaseAuthInvalidUserException("There is no user record corresponding to this identifier. The user may have been deleted."));
         }
 
         internal static Java.Lang.Exception CheckEmail(string email)
