@@ -2605,9 +2605,9 @@ namespace RunToRace.Droid
                 };
                 downloadTask = null;
             }))
-                             .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                             .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                              {
-                                 var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                                 var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
 
                                  Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "DownloadRunFile", e.ToString());
 
@@ -2720,9 +2720,9 @@ namespace RunToRace.Droid
                     uploadTask = null;
                     tcs.SetResult(true);
                 }))
-                .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                 {
-                    var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                    var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
                     Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "storage", "Failed:" + e.ToString());
 
                     bUploading = false;
@@ -2787,9 +2787,9 @@ namespace RunToRace.Droid
                         uploadTask = null;
                     }
                 }))
-                .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                 {
-                    var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                    var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
                     Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "storage", "Failed:" + e.ToString());
 
                     bUploading = false;
@@ -2842,9 +2842,9 @@ namespace RunToRace.Droid
                     uploadTask = null;
                 }
             }))
-            .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+            .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
             {
-                var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
                 Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "storage", "Failed:" + e.ToString());
 
                 bUploading = false;
@@ -4654,9 +4654,9 @@ namespace RunToRace.Droid
                 }
                 downloadTrainingTask = null;
             }))
-                             .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                             .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                              {
-                                 var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                                 var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
 
                                  Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "DownloadRunFile", e.ToString());
 
@@ -4724,9 +4724,9 @@ namespace RunToRace.Droid
                     uploadTrainingTask = null;
                     tcs.SetResult(true);
                 }))
-                .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                 {
-                    var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                    var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
                     Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "storage", "Failed:" + e.ToString());
 
                     bUploadingTraining = false;
@@ -4811,9 +4811,9 @@ namespace RunToRace.Droid
                         }
                         downloadWorkoutsTask = null;
                     }))
-                                     .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                                     .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                                      {
-                                         var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                                         var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
 
                                          Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "DownloadWorkouts", e.ToString());
 
@@ -4864,9 +4864,9 @@ namespace RunToRace.Droid
                     uploadWorkoutsTask = null;
                     tcs.SetResult(true);
                 }))
-                .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                 {
-                    var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                    var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
                     Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "storage", "Failed:" + e.ToString());
 
                     bUploadingWorkouts = false;
@@ -5167,9 +5167,9 @@ namespace RunToRace.Droid
                     uploadWorkoutsTask = null;
                     tcs.SetResult(true);
                 }))
-                .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                 {
-                    var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                    var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
                     Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "storage", "Failed:" + e.ToString());
 
                     bUploadingWorkouts = false;
@@ -5228,9 +5228,9 @@ namespace RunToRace.Droid
                             tcs.TrySetResult(false);
                         };
                     }))
-                                     .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                                     .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                                      {
-                                         var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                                         var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
 
                                          Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "DownloadChallenges", e.ToString());
                                          downloadWorkoutsTask = null;
@@ -5281,9 +5281,9 @@ namespace RunToRace.Droid
                     tcs.TrySetResult(false);
                 };
             }))
-                             .AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs e) =>
+                             .AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs e) =>
                              {
-                                 var ex = (e as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                                 var ex = (e as GmsTaskFailure.GmsTaskFailureEvent).e;
 
                                  Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "DownloadChallengeData", e.ToString());
 
@@ -5619,9 +5619,9 @@ namespace RunToRace.Droid
                                                                 .Builder("YOUR_APP_BUNDLE_ID")
                                                                 .Build());
 
-                    myLink.BuildShortDynamicLink(2).AddOnFailureListener(new GmsTaskFaiure((object newsender, EventArgs shortFailE) =>
+                    myLink.BuildShortDynamicLink(2).AddOnFailureListener(new GmsTaskFailure((object newsender, EventArgs shortFailE) =>
                     {
-                        var ex = (shortFailE as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                        var ex = (shortFailE as GmsTaskFailure.GmsTaskFailureEvent).e;
                         Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "Share Challenge : ", shortFailE.ToString());
 
                         tcs.TrySetResult(string.Empty);
@@ -5646,9 +5646,9 @@ namespace RunToRace.Droid
 
                     tcs.TrySetResult(string.Empty);
                 };
-            })).AddOnFailureListener(new GmsTaskFaiure((object sender, EventArgs updateFailE) =>
+            })).AddOnFailureListener(new GmsTaskFailure((object sender, EventArgs updateFailE) =>
             {
-                var ex = (updateFailE as GmsTaskFaiure.GmsTaskFaiureEvent).e;
+                var ex = (updateFailE as GmsTaskFailure.GmsTaskFailureEvent).e;
                 Android.Util.Log.WriteLine(Android.Util.LogPriority.Debug, "Share Challenge : ", updateFailE.ToString());
 
                 tcs.TrySetResult(string.Empty);

@@ -6,14 +6,14 @@ namespace RunToRace.Droid
     /// <summary>
     /// for awaiting firebase firebase task
     /// </summary>
-    public class GmsTaskFaiure : Java.Lang.Object, IOnFailureListener
+    public class GmsTaskFailure : Java.Lang.Object, IOnFailureListener
     {
         private readonly EventHandler handler;
 
         /// <summary>
         /// A null handler makes failure callbacks a no-op.
         /// </summary>
-        public GmsTaskFaiure(EventHandler handler)
+        public GmsTaskFailure(EventHandler handler)
         {
             this.handler = handler;
         }
@@ -21,11 +21,11 @@ namespace RunToRace.Droid
         /// <summary>
         /// Wraps the exception the task failed with, for shared code to inspect.
         /// </summary>
-        public class GmsTaskFaiureEvent : EventArgs
+        public class GmsTaskFailureEvent : EventArgs
         {
             public readonly Java.Lang.Exception e;
 
-            public GmsTaskFaiureEvent(Java.Lang.Exception e)
+            public GmsTaskFailureEvent(Java.Lang.Exception e)
             {
                 this.e = e;
             }
@@ -38,7 +38,7 @@ namespace RunToRace.Droid
         {
             if (handler != null)
             {
-                handler(this, new GmsTaskFaiureEvent(e));
+                handler(this, new GmsTaskFailureEvent(e));
             }
         }
     }
