@@ -28,11 +28,11 @@ namespace RunToRace.Droid
                 if (Control is Xamarin.Forms.Material.Android.MaterialFormsTextInputLayout)
                     return;
 
-                var uwpControl = (Android.Widget.EditText)Control;
-                uwpControl.ImeOptions = Android.Views.InputMethods.ImeAction.Next;
+                var editText = (Android.Widget.EditText)Control;
+                editText.ImeOptions = Android.Views.InputMethods.ImeAction.Next;
                 // The handler reads ReturnCommand at key time, so a command set or cleared after
                 // attach still decides between firing and hiding the keyboard.
-                uwpControl.EditorAction += editorAction = (object sender, Android.Widget.TextView.EditorActionEventArgs args) =>
+                editText.EditorAction += editorAction = (object sender, Android.Widget.TextView.EditorActionEventArgs args) =>
                 {
                     if (xfControl != null)
                     {
@@ -62,9 +62,9 @@ namespace RunToRace.Droid
         /// </summary>
         protected override void OnDetached()
         {
-            if (Control is Android.Widget.EditText uwpControl)
+            if (Control is Android.Widget.EditText editText)
             {
-                uwpControl.EditorAction -= editorAction;
+                editText.EditorAction -= editorAction;
             }
         }
     }

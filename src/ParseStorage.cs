@@ -82,13 +82,13 @@ namespace RunToRace.Droid
 
         public event EventHandler<LoginFeedBack> SignInEventHandler;
 
-        private static readonly ParseStorage todoServiceInstance = new ParseStorage();
+        private static readonly ParseStorage defaultInstance = new ParseStorage();
 
         public static ParseStorage Default
         {
             get
             {
-                return todoServiceInstance;
+                return defaultInstance;
             }
         }
 
@@ -2583,12 +2583,12 @@ namespace RunToRace.Droid
                 return;
             }
 
-            StorageReference mountainImagesRef = GetStorageRootNode().Child(tempFilename);
+            StorageReference fileRef = GetStorageRootNode().Child(tempFilename);
 
             var tcs = new TaskCompletionSource<bool>();
 
             Java.IO.File savePath = new Java.IO.File(path);
-            downloadTask = mountainImagesRef.GetFile(savePath);
+            downloadTask = fileRef.GetFile(savePath);
 
             downloadTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
             {
@@ -2696,8 +2696,8 @@ namespace RunToRace.Droid
 
                 string documents = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
-                Android.Net.Uri photoUri = Android.Net.Uri.FromFile(new Java.IO.File(System.IO.Path.Combine(documents, tempFilename)));
-                uploadTask = storageRef.PutFile(photoUri);
+                Android.Net.Uri fileUri = Android.Net.Uri.FromFile(new Java.IO.File(System.IO.Path.Combine(documents, tempFilename)));
+                uploadTask = storageRef.PutFile(fileUri);
 
                 uploadTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
                 {
@@ -2758,8 +2758,8 @@ namespace RunToRace.Droid
             {
                 StorageReference storageRef = GetStorageRootNode().Child(tempFilename);
 
-                Android.Net.Uri photoUri = Android.Net.Uri.FromFile(new Java.IO.File(path));
-                uploadTask = storageRef.PutFile(photoUri);
+                Android.Net.Uri fileUri = Android.Net.Uri.FromFile(new Java.IO.File(path));
+                uploadTask = storageRef.PutFile(fileUri);
 
                 uploadTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
                 {
@@ -2814,8 +2814,8 @@ namespace RunToRace.Droid
 
             string documents = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
-            Android.Net.Uri photoUri = Android.Net.Uri.FromFile(new Java.IO.File(System.IO.Path.Combine(documents, passedFilename)));
-            uploadTask = storageRef.PutFile(photoUri);
+            Android.Net.Uri fileUri = Android.Net.Uri.FromFile(new Java.IO.File(System.IO.Path.Combine(documents, passedFilename)));
+            uploadTask = storageRef.PutFile(fileUri);
 
             uploadTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
             {
@@ -4631,12 +4631,12 @@ namespace RunToRace.Droid
                 return;
             }
 
-            StorageReference mountainImagesRef = GetTrainingRootNode().Child(tempFilename);
+            StorageReference fileRef = GetTrainingRootNode().Child(tempFilename);
 
             var tcs = new TaskCompletionSource<bool>();
 
             Java.IO.File savePath = new Java.IO.File(path);
-            downloadTrainingTask = mountainImagesRef.GetFile(savePath);
+            downloadTrainingTask = fileRef.GetFile(savePath);
 
             downloadTrainingTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
             {
@@ -4711,8 +4711,8 @@ namespace RunToRace.Droid
 
                 string documents = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
-                Android.Net.Uri photoUri = Android.Net.Uri.FromFile(new Java.IO.File(System.IO.Path.Combine(documents, tempFilename)));
-                uploadTrainingTask = storageRef.PutFile(photoUri);
+                Android.Net.Uri fileUri = Android.Net.Uri.FromFile(new Java.IO.File(System.IO.Path.Combine(documents, tempFilename)));
+                uploadTrainingTask = storageRef.PutFile(fileUri);
 
                 uploadTrainingTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
                 {
@@ -4788,11 +4788,11 @@ namespace RunToRace.Droid
                 else
                 {
 
-                    StorageReference mountainImagesRef = GetWorkoutRootNode().Child(tempFilename);
+                    StorageReference fileRef = GetWorkoutRootNode().Child(tempFilename);
 
 
                     Java.IO.File savePath = new Java.IO.File(path);
-                    downloadWorkoutsTask = mountainImagesRef.GetFile(savePath);
+                    downloadWorkoutsTask = fileRef.GetFile(savePath);
 
                     downloadWorkoutsTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
                     {
@@ -4850,8 +4850,8 @@ namespace RunToRace.Droid
 
                 StorageReference storageRef = GetWorkoutRootNode().Child(tempFilename);
 
-                Android.Net.Uri photoUri = Android.Net.Uri.FromFile(new Java.IO.File(path));
-                uploadWorkoutsTask = storageRef.PutFile(photoUri);
+                Android.Net.Uri fileUri = Android.Net.Uri.FromFile(new Java.IO.File(path));
+                uploadWorkoutsTask = storageRef.PutFile(fileUri);
 
                 uploadWorkoutsTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
                 {
@@ -5158,8 +5158,8 @@ namespace RunToRace.Droid
 
                 StorageReference storageRef = GetChallengeRootNode().Child(tempFilename);
 
-                Android.Net.Uri photoUri = Android.Net.Uri.FromFile(new Java.IO.File(path));
-                uploadWorkoutsTask = storageRef.PutFile(photoUri);
+                Android.Net.Uri fileUri = Android.Net.Uri.FromFile(new Java.IO.File(path));
+                uploadWorkoutsTask = storageRef.PutFile(fileUri);
 
                 uploadWorkoutsTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
                 {
@@ -5208,10 +5208,10 @@ namespace RunToRace.Droid
                 else
                 {
 
-                    StorageReference mountainImagesRef = GetChallengeRootNode().Child(tempFilename);
+                    StorageReference fileRef = GetChallengeRootNode().Child(tempFilename);
 
                     Java.IO.File savePath = new Java.IO.File(path);
-                    downloadWorkoutsTask = mountainImagesRef.GetFile(savePath);
+                    downloadWorkoutsTask = fileRef.GetFile(savePath);
 
                     downloadWorkoutsTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
                     {
@@ -5259,12 +5259,12 @@ namespace RunToRace.Droid
                 return;
             }
 
-            StorageReference mountainImagesRef = GetStorageRootNode(item.userId).Child(saveFilename);
+            StorageReference fileRef = GetStorageRootNode(item.userId).Child(saveFilename);
 
             var tcs = new TaskCompletionSource<bool>();
 
             Java.IO.File savePath = new Java.IO.File(path);
-            downloadWorkoutsTask = mountainImagesRef.GetFile(savePath);
+            downloadWorkoutsTask = fileRef.GetFile(savePath);
 
             downloadWorkoutsTask.AddOnSuccessListener(new GmsTaskSuccess((object sender, EventArgs e) =>
             {
