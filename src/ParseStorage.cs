@@ -1388,8 +1388,6 @@ namespace RunToRace.Droid
         {
             if (runEventChangedListener == null)
             {
-                FirebaseUser user = FirebaseAuth.Instance.CurrentUser;
-
                 DatabaseReference racesRef = getRacesNode();
 
                 runEventChangedListener = new RunEventChangedListener();
@@ -1403,8 +1401,6 @@ namespace RunToRace.Droid
         {
             if (userEventChangedListener == null)
             {
-                FirebaseUser user = FirebaseAuth.Instance.CurrentUser;
-
                 DatabaseReference userRef = getUserRootNode();
                 userEventChangedListener = new UserEventChangedListener();
                 userRef.AddValueEventListener(userEventChangedListener);
@@ -2131,17 +2127,17 @@ namespace RunToRace.Droid
                 runStructPacerSpeedId, runStructMetersTravelledId,
                 runStructTimeInSeconds, runStructAvgTimeInSeconds,
                         runStructElevationInMeters, runStructCaloriesBurned , runStructNotesId , runStructTypeOfRunId};
-            Java.Lang.Object[] arrayValues = new Java.Lang.Object[] { (Java.Lang.Object)entry.id, (Java.Lang.Object)entry.distance,
-                                        (Java.Lang.Object)entry.pace, (Java.Lang.Object)entry.duration,
-                                        (Java.Lang.Object)millis, (Java.Lang.Object)entry.title,
-                                        (Java.Lang.Object)entry.pacerResult, (Java.Lang.Object)entry.pacerDistance,
-                                        (Java.Lang.Object)entry.raceUploaded , (Java.Lang.Object)entry.runFileName,
-                                        (Java.Lang.Object)string.Empty, (Java.Lang.Object)entry.distanceUnit,
-                                        (Java.Lang.Object)entry.paceUnit, (Java.Lang.Object)entry.elevationgain,
-                                        (Java.Lang.Object)entry.calories, (Java.Lang.Object)entry.beatpacer,
-                                        (Java.Lang.Object)entry.pacerSpeed, (Java.Lang.Object)entry.metersTravelled,
-                                        (Java.Lang.Object)entry.timeInSeconds, (Java.Lang.Object)entry.avgTimeInSeconds,
-                                        (Java.Lang.Object)entry.elevationInMeters, (Java.Lang.Object)entry.caloriesBurned, (Java.Lang.Object)entry.notes, (Java.Lang.Object)entry.typeOfRun };
+            Java.Lang.Object[] arrayValues = new Java.Lang.Object[] { entry.id, entry.distance,
+                                        entry.pace, entry.duration,
+                                        millis, entry.title,
+                                        entry.pacerResult, entry.pacerDistance,
+                                        entry.raceUploaded , entry.runFileName,
+                                        string.Empty, entry.distanceUnit,
+                                        entry.paceUnit, entry.elevationgain,
+                                        entry.calories, entry.beatpacer,
+                                        entry.pacerSpeed, entry.metersTravelled,
+                                        entry.timeInSeconds, entry.avgTimeInSeconds,
+                                        entry.elevationInMeters, entry.caloriesBurned, entry.notes, entry.typeOfRun };
 
             if (arrayKeys.Length != arrayValues.Length)
             {
@@ -2193,17 +2189,17 @@ namespace RunToRace.Droid
                 runStructPacerSpeedId, runStructMetersTravelledId,
                 runStructTimeInSeconds, runStructAvgTimeInSeconds,
                         runStructElevationInMeters, runStructCaloriesBurned , runStructNotesId , runStructTypeOfRunId};
-            Java.Lang.Object[] arrayValues = new Java.Lang.Object[] { (Java.Lang.Object)entry.id, (Java.Lang.Object)entry.distance,
-                                        (Java.Lang.Object)entry.pace, (Java.Lang.Object)entry.duration,
-                                        (Java.Lang.Object)millis, (Java.Lang.Object)entry.title,
-                                        (Java.Lang.Object)entry.pacerResult, (Java.Lang.Object)entry.pacerDistance,
-                                        (Java.Lang.Object)entry.raceUploaded , (Java.Lang.Object)entry.runFileName,
-                                        (Java.Lang.Object)string.Empty, (Java.Lang.Object)entry.distanceUnit,
-                                        (Java.Lang.Object)entry.paceUnit, (Java.Lang.Object)entry.elevationgain,
-                                        (Java.Lang.Object)entry.calories, (Java.Lang.Object)entry.beatpacer,
-                                        (Java.Lang.Object)entry.pacerSpeed, (Java.Lang.Object)entry.metersTravelled,
-                                        (Java.Lang.Object)entry.timeInSeconds, (Java.Lang.Object)entry.avgTimeInSeconds,
-                                        (Java.Lang.Object)entry.elevationInMeters, (Java.Lang.Object)entry.caloriesBurned, (Java.Lang.Object)entry.notes, (Java.Lang.Object)entry.typeOfRun };
+            Java.Lang.Object[] arrayValues = new Java.Lang.Object[] { entry.id, entry.distance,
+                                        entry.pace, entry.duration,
+                                        millis, entry.title,
+                                        entry.pacerResult, entry.pacerDistance,
+                                        entry.raceUploaded , entry.runFileName,
+                                        string.Empty, entry.distanceUnit,
+                                        entry.paceUnit, entry.elevationgain,
+                                        entry.calories, entry.beatpacer,
+                                        entry.pacerSpeed, entry.metersTravelled,
+                                        entry.timeInSeconds, entry.avgTimeInSeconds,
+                                        entry.elevationInMeters, entry.caloriesBurned, entry.notes, entry.typeOfRun };
 
             if (arrayKeys.Length != arrayValues.Length)
             {
@@ -2642,8 +2638,6 @@ namespace RunToRace.Droid
             FirebaseStorage storage = FirebaseStorage.Instance;
 
             StorageReference storageRef = storage.Reference;
-
-            FirebaseUser user = FirebaseAuth.Instance.CurrentUser;
 
             return storageRef.Child("runs").Child(id);
         }
@@ -3990,10 +3984,10 @@ namespace RunToRace.Droid
                 thisFile.SetReadable(true);
                 Android.Net.Uri myUri = FileProvider.GetUriForFile(currentActivity, currentActivity.ApplicationContext.PackageName + ".fileprovider", thisFile);
                 sharingIntent.SetAction(Intent.ActionSend);
-                sharingIntent.SetFlags((ActivityFlags)(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument));
+                sharingIntent.SetFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument);
                 sharingIntent.SetType("application/fits");
                 sharingIntent.PutExtra(Intent.ExtraStream, myUri);
-                sharingIntent.AddFlags((ActivityFlags)(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument));
+                sharingIntent.AddFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument);
                 currentActivity.StartActivity(Intent.CreateChooser(sharingIntent, "Share FIT File"));
             }
         }
@@ -4094,10 +4088,10 @@ namespace RunToRace.Droid
                 thisFile.SetReadable(true);
                 Android.Net.Uri myUri = FileProvider.GetUriForFile(currentActivity, currentActivity.ApplicationContext.PackageName + ".fileprovider", thisFile);
                 sharingIntent.SetAction(Intent.ActionSend);
-                sharingIntent.SetFlags((ActivityFlags)(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument));
+                sharingIntent.SetFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument);
                 sharingIntent.SetType("application/gpx+xml");
                 sharingIntent.PutExtra(Intent.ExtraStream, myUri);
-                sharingIntent.AddFlags((ActivityFlags)(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument));
+                sharingIntent.AddFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument);
                 currentActivity.StartActivity(Intent.CreateChooser(sharingIntent, "Share GPX File"));
             }
         }
@@ -4113,10 +4107,10 @@ namespace RunToRace.Droid
             thisFile.SetReadable(true);
             Android.Net.Uri myUri = FileProvider.GetUriForFile(currentActivity, currentActivity.ApplicationContext.PackageName + ".fileprovider", thisFile);
             sharingIntent.SetAction(Intent.ActionSend);
-            sharingIntent.SetFlags((ActivityFlags)(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument));
+            sharingIntent.SetFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument);
             sharingIntent.SetType("image/png");
             sharingIntent.PutExtra(Intent.ExtraStream, myUri);
-            sharingIntent.AddFlags((ActivityFlags)(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument));
+            sharingIntent.AddFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask | ActivityFlags.NewDocument);
             currentActivity.StartActivity(Intent.CreateChooser(sharingIntent, "Share"));
         }
 
