@@ -3287,7 +3287,7 @@ namespace RunToRace.Droid
 
         public double DistanceInGivenYear(DateTime passedDate)
         {
-            double totalMiles = 0;
+            double totalMeters = 0;
 
             List<RunEntry> runEntryInfo = runs.Values.ToList();
             for (int i = 0; i < runEntryInfo.Count; i++)
@@ -3296,10 +3296,10 @@ namespace RunToRace.Droid
 
                 if (entry.runDateTime.Year == passedDate.Year)
                 {
-                    totalMiles += entry.metersTravelled;
+                    totalMeters += entry.metersTravelled;
                 }
             }
-            return totalMiles;
+            return totalMeters;
         }
 
         public int TotalRunCount()
@@ -3333,19 +3333,19 @@ namespace RunToRace.Droid
             DateTime firstDay = FirstDateInWeek(currentTimePeriod);
 
             List<RunEntry> resultList = new List<RunEntry>();
-            foreach (RunEntry installEntry in fullList)
+            foreach (RunEntry runEntry in fullList)
             {
-                if ((installEntry.runDateTime.Year != currentTimePeriod.Year) &&
-                    (installEntry.runDateTime.Year != twoTimesAgo.Year))
+                if ((runEntry.runDateTime.Year != currentTimePeriod.Year) &&
+                    (runEntry.runDateTime.Year != twoTimesAgo.Year))
                 {
                     continue;
                 }
-                if ((installEntry.runDateTime.Month != currentTimePeriod.Month || installEntry.runDateTime.Year != currentTimePeriod.Year) &&
-                    (installEntry.runDateTime.Month != twoTimesAgo.Month || installEntry.runDateTime.Year != twoTimesAgo.Year))
+                if ((runEntry.runDateTime.Month != currentTimePeriod.Month || runEntry.runDateTime.Year != currentTimePeriod.Year) &&
+                    (runEntry.runDateTime.Month != twoTimesAgo.Month || runEntry.runDateTime.Year != twoTimesAgo.Year))
                 {
                     continue;
                 }
-                resultList.Add(installEntry);
+                resultList.Add(runEntry);
             }
 
             return resultList;
@@ -3965,7 +3965,7 @@ namespace RunToRace.Droid
                 sessionMesg.SetStartTime(new Dynastream.Fit.DateTime(FromUnixEpochTime(fitStartTime)));
             };
             sessionMesg.SetSport(Dynastream.Fit.Sport.Running);
-            sessionMesg.SetTotalElapsedTime((float)passedRun.timeInSeconds);
+            sessionMesg.SetTotalElapsedTime(passedRun.timeInSeconds);
             sessionMesg.SetTotalDistance((float)runningDistance);
             sessionMesg.SetEvent(Dynastream.Fit.Event.Session);
             sessionMesg.SetTrigger(Dynastream.Fit.SessionTrigger.ActivityEnd);
@@ -5518,8 +5518,8 @@ namespace RunToRace.Droid
 
                     for (int i = 0; ((i < foundItems.Count) && (bFound == false)); i++)
                     {
-                        ChallengeItem thisi = foundItems[i];
-                        if (System.DateTime.Compare(thisi.startDateTime, item.startDateTime) == 0)
+                        ChallengeItem acceptedItem = foundItems[i];
+                        if (System.DateTime.Compare(acceptedItem.startDateTime, item.startDateTime) == 0)
                         {
                             bFound = true;
                         }
@@ -5546,9 +5546,9 @@ namespace RunToRace.Droid
         {
             TaskCompletionSource<int> tcs = new TaskCompletionSource<int>();
 
-            DatabaseReference racesRef = getChallengesNode();
+            DatabaseReference challengesRef = getChallengesNode();
 
-            racesRef.Child(id).AddListenerForSingleValueEvent(new ReadSingleChallenge(tcs));
+            challengesRef.Child(id).AddListenerForSingleValueEvent(new ReadSingleChallenge(tcs));
 
             return tcs.Task;
 
@@ -5587,13 +5587,13 @@ namespace RunToRace.Droid
                 if (typeUpdateEvent != null && typeUpdateEvent.task.IsSuccessful)
                 {
                     // Build the shareable dynamic link.
-                    string description = string.Format("https://www.striderapp.example/challenge/?id={0}",uniquekey);
+                    string challengeLink = string.Format("https://www.striderapp.example/challenge/?id={0}",uniquekey);
                     string Link = "https://links.striderapp.example";
                     string meta = string.Format("{0} has challenged you to beat this {1} run in {2}, want to try?", item.userName, item.distance, item.duration);
 
                     var myLink = FirebaseDynamicLinks.Instance.CreateDynamicLink();
 
-                    myLink.SetLink(Android.Net.Uri.Parse(description));
+                    myLink.SetLink(Android.Net.Uri.Parse(challengeLink));
                     myLink.SetDomainUriPrefix(Link);
 
                     DynamicLink.SocialMetaTagParameters tagParams = new DynamicLink.SocialMetaTagParameters
