@@ -152,10 +152,10 @@ namespace RunToRace.Droid
                     try
                     {
                         // Only the ID token is passed; the access token is null.
-                        AuthCredential tempCredential = GoogleAuthProvider.GetCredential(GoogleResult.SignInAccount.IdToken, null);
+                        AuthCredential credential = GoogleAuthProvider.GetCredential(GoogleResult.SignInAccount.IdToken, null);
                         // The handler takes itself off when the login answers.
                         ParseStorage.Default.SignInEventHandler += Signin_CallbackEvent;
-                        ParseStorage.Default.LoginUserAsync( tempCredential);
+                        ParseStorage.Default.LoginUserAsync( credential);
                     }
                     catch (System.Exception gex)
                     {

@@ -9,16 +9,16 @@ namespace RunToRace.Droid
   {
     protected override void OnAttached()
     {
-      ViewGroup bottomNavigationView = (Container.GetChildAt(0) as ViewGroup);
+      ViewGroup containerChild = (Container.GetChildAt(0) as ViewGroup);
 
-      if (bottomNavigationView == null)
+      if (containerChild == null)
       {
         return;
       }
 
       // Expects the bar as the second child of the container's first child; otherwise nothing
       // changes.
-      BottomNavigationView navTabs = (bottomNavigationView.GetChildAt(1) as BottomNavigationView);
+      BottomNavigationView navTabs = (containerChild.GetChildAt(1) as BottomNavigationView);
       
       if (navTabs == null)
       {

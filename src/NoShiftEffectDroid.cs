@@ -18,13 +18,13 @@ namespace RunToRace.Droid
     {
         protected override void OnAttached()
         {
-            var visualElement = Container.GetChildAt(0) as ViewGroup;
+            var containerChild = Container.GetChildAt(0) as ViewGroup;
 
             // If the layout differs, the effect does nothing instead of throwing.
-            if (visualElement == null)
+            if (containerChild == null)
                 return;
 
-            var botNavView = visualElement.GetChildAt(1) as BottomNavigationView;
+            var botNavView = containerChild.GetChildAt(1) as BottomNavigationView;
 
             if (botNavView == null)
                 return;
